@@ -1,0 +1,73 @@
+/*
+ * The start. Sets MTFO's custom folder from the argument and BepInEx's root below it, loads every
+ * plugin beside this program through the chainloader step, then reads commands from standard
+ * input, one a line ('#' starts a comment), until the input ends. See README.md for the commands.
+ */
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using GameData;
+using GTFO.API;
+using Player;
+using UnityEngine;
+
+if (args.Length != 1)
+{
+    Console.Error.WriteLine("usage: dotnet run --project host -- <custom-dir>");
+    return 2;
+}
+MTFO.Managers.ConfigManager.CustomPath = Path.GetFullPath(args[0]);
+Paths.BepInExRootPath = Path.Combine(MTFO.Managers.ConfigManager.CustomPath, "BepInEx");
+IL2CPPChainloader.LoadPlugins(AppContext.BaseDirectory);
+
+var eventJson = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true, Converters = { new JsonStringEnumConverter() } };
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    line = line.Split('#')[0].Trim();
+    string[] a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (a.Length == 0) continue;
+    Console.WriteLine("> " + line);
+    try { Run(a, line.Substring(a[0].Length).Trim()); }
+    catch (Exception e) { Console.WriteLine($"[Host] {a[0]} failed: {e.Message}"); }
+}
+return 0;
+
+void Run(string[] a, string rest)
+{
+    PlayerAgent player = PlayerManager.GetLocalPlayerAgent();
+    switch (a[0])
+    {
+        case "layout": LevelLayoutDataBlock.AddBlock(new LevelLayoutDataBlock { persistentID = U(a[1]), name = a[2] }); break;
+        case "assets": AssetAPI.RaiseAssetBundlesLoaded(); break;
+        case "level": RundownManager.StartLevel(U(a[1])); break;
+        case "cleanup": RundownManager.CleanupLevel(); break;
+        case "event":
+            var events = new Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData> { JsonSerializer.Deserialize<WardenObjectiveEventData>(rest, eventJson) };
+            WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(events, eWardenObjectiveEventTrigger.None, true, 0f, null);
+            break;
+        case "player": player.transform.position = V(a, 1); break;
+        case "immune": player.Damage.ToggleInfectionImmunity = a[1] == "on"; break;
+        case "wait": EngineLoop.Run(F(a[1])); break;
+        case "state": State(player); break;
+        default: Console.WriteLine($"[Host] unknown command: {a[0]}"); break;
+    }
+}
+
+void State(PlayerAgent player)
+{
+    foreach (FogSphereAllocator s in FogSphereAllocator.Allocated)
+        Console.WriteLine($"fog sphere centre={s.Position} radius={s.Radius:0.###} density={s.Density:0.######} intensity={s.Intensity:0.###}");
+    Console.WriteLine($"player position={player.Position} infection={player.Damage.Infection:0.###}");
+    Console.WriteLine("objects: " + string.Join(", ", EngineLoop.SceneObjects().Select(ObjectPath)));
+}
+
+static string ObjectPath(GameObject go) => (go.transform.parent == null ? "" : ObjectPath(go.transform.parent.gameObject) + "/") + go.name + (go.activeSelf ? "" : " (inactive)");
+static uint U(string s) => uint.Parse(s, CultureInfo.InvariantCulture);
+static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+static Vector3 V(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));

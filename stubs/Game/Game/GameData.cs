@@ -1,0 +1,57 @@
+/*
+ * Stand-in for the game's data: warden event data and its enums, the expedition in play, and the
+ * data blocks (added by the host; looked up by persistent ID).
+ */
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace GameData
+{
+    public enum eWardenObjectiveEventType { None = 0 }
+
+    public enum eWardenObjectiveEventTrigger { None = 0, OnStart = 1 }
+
+    public class WardenObjectiveEventData
+    {
+        public eWardenObjectiveEventType Type { get; set; }
+        public eWardenObjectiveEventTrigger Trigger { get; set; }
+        public float Delay { get; set; }
+        public bool Enabled { get; set; }
+        public string WorldEventObjectFilter { get; set; }
+
+        /// <summary>The type, then each field that is set, as the game's event log shows it.</summary>
+        public override string ToString()
+        {
+            var parts = new List<string> { Type.ToString() };
+            foreach (PropertyInfo p in GetType().GetProperties())
+            {
+                object value = p.GetValue(this);
+                object unset = p.PropertyType.IsValueType ? Activator.CreateInstance(p.PropertyType) : null;
+                if (p.Name != nameof(Type) && value != null && !value.Equals(unset) && !"".Equals(value)) parts.Add($"{p.Name}={value}");
+            }
+            return string.Join(" ", parts);
+        }
+    }
+
+    public class ExpeditionInTierData
+    {
+        public uint LevelLayoutData;
+    }
+
+    public class GameDataBlockBase<T> where T : GameDataBlockBase<T>
+    {
+        private static readonly List<T> s_blocks = new List<T>();
+
+        public uint persistentID;
+        public string name = "";
+
+        public static void AddBlock(T block)
+        {
+            s_blocks.RemoveAll(b => b.persistentID == block.persistentID);
+            s_blocks.Add(block);
+        }
+    }
+
+    public class LevelLayoutDataBlock : GameDataBlockBase<LevelLayoutDataBlock> { }
+}

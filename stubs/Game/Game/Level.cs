@@ -1,0 +1,104 @@
+/*
+ * Stand-in for the game's level side: the expedition in play and its start and cleanup, the
+ * warden event system (events wait out their delay in a level coroutine, then print what the
+ * game would do), and the fog sphere pool.
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using GameData;
+using GTFO.API;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine;
+
+public static class RundownManager
+{
+    public static ExpeditionInTierData ActiveExpedition { get; set; }
+
+    /// <summary>Builds the level: sets the expedition, raises build done, then enters it.</summary>
+    public static void StartLevel(uint layoutId)
+    {
+        ActiveExpedition = new ExpeditionInTierData { LevelLayoutData = layoutId };
+        LevelAPI.RaiseBuildDone();
+        GameStateManager.IsInExpedition = true;
+        EventAPI.RaiseExpeditionStarted();
+    }
+
+    /// <summary>Raises level cleanup, leaves the expedition and removes the level's objects.</summary>
+    public static void CleanupLevel()
+    {
+        LevelAPI.RaiseLevelCleanup();
+        GameStateManager.IsInExpedition = false;
+        ActiveExpedition = null;
+        EngineLoop.UnloadLevel();
+    }
+}
+
+public static class GameStateManager
+{
+    public static bool IsInExpedition { get; set; }
+}
+
+public static class WardenObjectiveManager
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void CheckAndExecuteEventsOnTrigger(Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData> eventsToActivate,
+        eWardenObjectiveEventTrigger trigger, bool ignoreTrigger, float currentDuration, Il2CppStructArray<eWardenObjectiveEventType> onlyTypes)
+    {
+        foreach (WardenObjectiveEventData e in eventsToActivate.ToArray())
+        {
+            if (e == null || (!ignoreTrigger && e.Trigger != trigger) || !Allowed(onlyTypes, e.Type)) continue;
+            WorldEventManager.ExecuteEvent(e, currentDuration);
+        }
+    }
+
+    private static bool Allowed(Il2CppStructArray<eWardenObjectiveEventType> onlyTypes, eWardenObjectiveEventType type)
+    {
+        if (onlyTypes == null) return true;
+        for (int i = 0; i < onlyTypes.Length; i++)
+            if (onlyTypes[i] == type) return true;
+        return false;
+    }
+}
+
+public static class WorldEventManager
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void ExecuteEvent(WardenObjectiveEventData eData, float currentDuration)
+    {
+        EngineLoop.StartCoroutine(Execute(eData, Math.Max(eData.Delay - currentDuration, 0f)), true);
+    }
+
+    private static IEnumerator Execute(WardenObjectiveEventData e, float wait)
+    {
+        if (wait > 0f) yield return new WaitForSeconds(wait);
+        Console.WriteLine($"[Game] event {e}");
+    }
+}
+
+/// <summary>The engine's volumetric fog spheres: a small fixed pool.</summary>
+public class FogSphereAllocator
+{
+    public const int PoolSize = 4;
+
+    public static readonly List<FogSphereAllocator> Allocated = new List<FogSphereAllocator>();
+
+    public Vector3 Position { get; private set; }
+    public float Radius { get; private set; }
+    public float Density { get; private set; }
+    public Color Color { get; private set; }
+    public float Intensity { get; private set; }
+
+    public bool TryAllocate()
+    {
+        if (Allocated.Count >= PoolSize) return false;
+        Allocated.Add(this);
+        return true;
+    }
+
+    public void SetPositionRange(Vector3 position, float range) { Position = position; Radius = range; }
+    public void SetDensity(float density) => Density = density;
+    public void SetRadiance(Color color, float intensity) { Color = color; Intensity = intensity; }
+    public void Deallocate() => Allocated.Remove(this);
+}
