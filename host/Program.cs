@@ -11,9 +11,11 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using Enemies;
 using GameData;
 using GTFO.API;
 using Player;
+using SNetwork;
 using UnityEngine;
 
 if (args.Length != 1)
@@ -43,16 +45,25 @@ void Run(string[] a, string rest)
     PlayerAgent player = PlayerManager.GetLocalPlayerAgent();
     switch (a[0])
     {
+        case "enemy": EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = U(a[1]), name = a[2] }); break;
         case "layout": LevelLayoutDataBlock.AddBlock(new LevelLayoutDataBlock { persistentID = U(a[1]), name = a[2] }); break;
+        case "asset": AssetAPI.RegisterAsset(a[1], EngineLoop.CreatePlaceholder(System.IO.Path.GetFileNameWithoutExtension(a[1]), a.Skip(2))); break;
         case "assets": AssetAPI.RaiseAssetBundlesLoaded(); break;
         case "level": RundownManager.StartLevel(U(a[1])); break;
         case "cleanup": RundownManager.CleanupLevel(); break;
+        case "spawn": EnemyAllocator.Current.SpawnEnemy(U(a[1]), a.Length > 4 ? V(a, 2) : Vector3.zero); break;
+        case "wake": new ES_HibernateWakeUp { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
+        case "hit": new ES_Hitreact { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
+        case "kill": Enemy(a[1]).Kill(); break;
         case "event":
             var events = new Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData> { JsonSerializer.Deserialize<WardenObjectiveEventData>(rest, eventJson) };
             WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(events, eWardenObjectiveEventTrigger.None, true, 0f, null);
             break;
         case "player": player.transform.position = V(a, 1); break;
         case "immune": player.Damage.ToggleInfectionImmunity = a[1] == "on"; break;
+        case "master": SNet.IsMaster = true; break;
+        case "client": SNet.IsMaster = false; break;
+        case "peer": NetworkAPI.DeliverSent(2); break;
         case "wait": EngineLoop.Run(F(a[1])); break;
         case "state": State(player); break;
         default: Console.WriteLine($"[Host] unknown command: {a[0]}"); break;
@@ -61,6 +72,10 @@ void Run(string[] a, string rest)
 
 void State(PlayerAgent player)
 {
+    foreach (EnemyAgent e in EnemyAllocator.Current.Spawned)
+        Console.WriteLine($"enemy {EnemyAllocator.Current.Spawned.IndexOf(e)} id={e.EnemyDataID} name={e.name} alive={e.Alive}");
+    foreach (Animator animator in UnityEngine.Object.FindObjectsOfType<Animator>())
+        Console.WriteLine($"animator {ObjectPath(animator.gameObject)} state={animator.StateName ?? "-"}");
     foreach (FogSphereAllocator s in FogSphereAllocator.Allocated)
         Console.WriteLine($"fog sphere centre={s.Position} radius={s.Radius:0.###} density={s.Density:0.######} intensity={s.Intensity:0.###}");
     Console.WriteLine($"player position={player.Position} infection={player.Damage.Infection:0.###}");
@@ -68,6 +83,7 @@ void State(PlayerAgent player)
 }
 
 static string ObjectPath(GameObject go) => (go.transform.parent == null ? "" : ObjectPath(go.transform.parent.gameObject) + "/") + go.name + (go.activeSelf ? "" : " (inactive)");
+static EnemyAgent Enemy(string n) => EnemyAllocator.Current.Spawned[int.Parse(n, CultureInfo.InvariantCulture)];
 static uint U(string s) => uint.Parse(s, CultureInfo.InvariantCulture);
 static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 static Vector3 V(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));

@@ -1,8 +1,72 @@
 /*
- * Stand-in for the game's agents: the local player with its infection.
+ * Stand-in for the game's agents: the local player with its infection, and enemies with their
+ * allocator and the wake-up and hit-reaction states.
  */
 using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using GameData;
 using UnityEngine;
+
+namespace Enemies
+{
+    public class EnemyAgent : MonoBehaviour
+    {
+        public EnemyDataBlock EnemyData { get; internal set; }
+        public uint EnemyDataID => EnemyData.persistentID;
+        public ushort GlobalID { get; internal set; }
+        public bool Alive { get; private set; } = true;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Setup() { }
+
+        public void Kill()
+        {
+            Alive = false;
+            Console.WriteLine($"[Game] enemy {name} ({GlobalID}) died");
+        }
+    }
+
+    public class EnemyAllocator
+    {
+        public static EnemyAllocator Current { get; } = new EnemyAllocator();
+
+        /// <summary>Every enemy spawned this level; its index is its number.</summary>
+        public readonly List<EnemyAgent> Spawned = new List<EnemyAgent>();
+
+        public EnemyAgent SpawnEnemy(uint persistentID, Vector3 position)
+        {
+            EnemyDataBlock data = EnemyDataBlock.GetBlock(persistentID);
+            if (data == null) { Console.WriteLine($"[Game] no EnemyDataBlock {persistentID}"); return null; }
+            var go = new GameObject(data.name);
+            go.transform.position = position;
+            EnemyAgent enemy = go.AddComponent<EnemyAgent>();
+            enemy.EnemyData = data;
+            enemy.GlobalID = (ushort)Spawned.Count;
+            Spawned.Add(enemy);
+            enemy.Setup();
+            Console.WriteLine($"[Game] spawned {data.name} ({persistentID}) as enemy {Spawned.Count - 1}");
+            return enemy;
+        }
+    }
+
+    public class ES_Base
+    {
+        public EnemyAgent m_enemyAgent;
+    }
+
+    public class ES_HibernateWakeUp : ES_Base
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Enter() => Console.WriteLine($"[Game] enemy {m_enemyAgent.GlobalID} wakes up");
+    }
+
+    public class ES_Hitreact : ES_Base
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Enter() => Console.WriteLine($"[Game] enemy {m_enemyAgent.GlobalID} reacts to a hit");
+    }
+}
 
 namespace Player
 {

@@ -1,14 +1,37 @@
 /*
- * Stand-in for the game's data: warden event data and its enums, the expedition in play, and the
- * data blocks (added by the host; looked up by persistent ID).
+ * Stand-in for the game's data: warden event data and its enums, zone and layer enums, localized
+ * text, the expedition in play, and the data blocks (added by the host; looked up by persistent ID).
  */
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using LevelGeneration;
+using Localization;
+using UnityEngine;
+
+public enum eDimensionIndex { Reality = 0 }
+
+public enum eLocalZoneIndex { Zone_0 = 0, Zone_1 = 1 }
+
+namespace LevelGeneration
+{
+    public enum LG_LayerType { MainLayer = 0 }
+}
+
+namespace Localization
+{
+    public class LocalizedText
+    {
+        public uint Id;
+        public string UntranslatedText;
+
+        public override string ToString() => UntranslatedText;
+    }
+}
 
 namespace GameData
 {
-    public enum eWardenObjectiveEventType { None = 0 }
+    public enum eWardenObjectiveEventType { None = 0, PlaySound = 1 }
 
     public enum eWardenObjectiveEventTrigger { None = 0, OnStart = 1 }
 
@@ -17,8 +40,22 @@ namespace GameData
         public eWardenObjectiveEventType Type { get; set; }
         public eWardenObjectiveEventTrigger Trigger { get; set; }
         public float Delay { get; set; }
+        public float Duration { get; set; }
         public bool Enabled { get; set; }
         public string WorldEventObjectFilter { get; set; }
+        public eDimensionIndex DimensionIndex { get; set; }
+        public LG_LayerType Layer { get; set; }
+        public eLocalZoneIndex LocalIndex { get; set; }
+        public LocalizedText WardenIntel { get; set; }
+        public uint SoundID { get; set; }
+        public uint FogSetting { get; set; }
+        public float FogTransitionDuration { get; set; }
+        public uint EnemyID { get; set; }
+        public int Count { get; set; }
+        public string AchievementKey { get; set; }
+        public Vector3 Position { get; set; }
+        public uint ChainPuzzle { get; set; }
+        public bool UseStaticBioscanPoints { get; set; }
 
         /// <summary>The type, then each field that is set, as the game's event log shows it.</summary>
         public override string ToString()
@@ -51,7 +88,11 @@ namespace GameData
             s_blocks.RemoveAll(b => b.persistentID == block.persistentID);
             s_blocks.Add(block);
         }
+
+        public static T GetBlock(uint id) => s_blocks.Find(b => b.persistentID == id);
     }
 
     public class LevelLayoutDataBlock : GameDataBlockBase<LevelLayoutDataBlock> { }
+
+    public class EnemyDataBlock : GameDataBlockBase<EnemyDataBlock> { }
 }

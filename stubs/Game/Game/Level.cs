@@ -1,5 +1,6 @@
 /*
- * Stand-in for the game's level side: the expedition in play and its start and cleanup, the
+ * Stand-in for the game's level side: the expedition in play and its start and cleanup, who is
+ * master, the
  * warden event system (events wait out their delay in a level coroutine, then print what the
  * game would do), and the fog sphere pool.
  */
@@ -7,6 +8,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Enemies;
 using GameData;
 using GTFO.API;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -32,6 +34,15 @@ public static class RundownManager
         GameStateManager.IsInExpedition = false;
         ActiveExpedition = null;
         EngineLoop.UnloadLevel();
+        EnemyAllocator.Current.Spawned.Clear();
+    }
+}
+
+namespace SNetwork
+{
+    public static class SNet
+    {
+        public static bool IsMaster { get; set; } = true;
     }
 }
 

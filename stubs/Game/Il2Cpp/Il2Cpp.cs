@@ -1,6 +1,7 @@
 /*
  * Stand-in for Il2CppInterop: the wrapper base with its native pointer, type injection (an
- * injected MonoBehaviour must be registered before AddComponent, as in the game), and the
+ * injected MonoBehaviour must be registered before AddComponent, as in the game), HideFromIl2Cpp,
+ * and the
  * Il2CppSystem list the game's event API takes. Pointers are plain counters here.
  */
 using System;
@@ -35,6 +36,13 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public T this[int index] => m_items[index];
     }
+}
+
+namespace Il2CppInterop.Runtime.Attributes
+{
+    /// <summary>Keeps a member out of the injected IL2CPP type; nothing to do here.</summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
+    public class HideFromIl2CppAttribute : Attribute { }
 }
 
 namespace Il2CppInterop.Runtime.Injection

@@ -53,6 +53,28 @@ namespace UnityEngine
         /// <summary>Takes a root object out of the scene, as an asset.</summary>
         public static void MakeAsset(GameObject root) => s_assets.Add(root);
 
+        /// <summary>
+        /// A blank placeholder prefab: a root with an Animator and those named children, each
+        /// with a Renderer ("a/b" puts b under a); it is an asset, outside the scene.
+        /// </summary>
+        public static GameObject CreatePlaceholder(string name, IEnumerable<string> children)
+        {
+            var root = new GameObject(name);
+            root.AddComponent<Animator>();
+            foreach (string child in children)
+            {
+                Transform parent = root.transform;
+                foreach (string part in child.Split('/'))
+                {
+                    Transform next = parent.Find(part) ?? new GameObject(part).transform;
+                    if (next.parent == null) { next.gameObject.AddComponent<Renderer>(); next.SetParent(parent, false); }
+                    parent = next;
+                }
+            }
+            MakeAsset(root);
+            return root;
+        }
+
         /// <summary>Runs frames of FrameTime for that many seconds.</summary>
         public static void Run(float seconds)
         {

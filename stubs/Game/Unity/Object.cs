@@ -52,6 +52,35 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.Persistent = true;
         }
 
+        /// <summary>
+        /// Copies the object with its children, names, transforms and components. A component is
+        /// created fresh on the copy (its managed fields are not copied, as in IL2CPP); only
+        /// whether it is enabled carries over.
+        /// </summary>
+        public static GameObject Instantiate(GameObject original)
+        {
+            GameObject copy = Clone(original);
+            copy.name = original.name + "(Clone)";
+            return copy;
+        }
+
+        private static GameObject Clone(GameObject source)
+        {
+            var copy = new GameObject(source.name);
+            copy.SetActive(source.activeSelf);
+            copy.transform.localPosition = source.transform.localPosition;
+            foreach (Component c in source.Components)
+            {
+                if (c is Transform) continue;
+                Component made = copy.AddComponent(c.GetType());
+                if (c is Behaviour b) ((Behaviour)made).enabled = b.enabled;
+                if (c is Renderer r) ((Renderer)made).enabled = r.enabled;
+            }
+            foreach (Transform child in source.transform.Children)
+                Clone(child.gameObject).transform.SetParent(copy.transform, false);
+            return copy;
+        }
+
         /// <summary>The active scene objects' components of that type, in creation order.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             EngineLoop.SceneObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
@@ -98,6 +127,23 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
 
+        /// <summary>This object's components and its children's, depth first.</summary>
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            Collect(found, includeInactive);
+            return found.ToArray();
+        }
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        private void Collect<T>(List<T> found, bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) return;
+            found.AddRange(Components.OfType<T>());
+            foreach (Transform child in transform.Children) child.gameObject.Collect(found, includeInactive);
+        }
+
         private void Attach(Component component)
         {
             component.OwnerObject = this;
@@ -138,6 +184,21 @@ namespace UnityEngine
         public override string name { get => OwnerObject.name; set => OwnerObject.name = value; }
 
         public T GetComponent<T>() => OwnerObject.GetComponent<T>();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentInChildren<T>(includeInactive);
+
+        /// <summary>The first such component on this object or one above it.</summary>
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T found = t.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
     }
 
     public class Behaviour : Component
@@ -172,13 +233,16 @@ namespace UnityEngine
             set => localPosition = parent == null ? value : value - parent.position;
         }
 
-        public void SetParent(Transform newParent)
+        public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             Vector3 world = position;
             parent?.Children.Remove(this);
             parent = newParent;
             newParent?.Children.Add(this);
-            position = world;
+            if (worldPositionStays) position = world;
         }
+
+        /// <summary>The direct child of that name, or null.</summary>
+        public Transform Find(string n) => Children.FirstOrDefault(c => c.name == n);
     }
 }
