@@ -16,6 +16,8 @@ public enum eLocalZoneIndex { Zone_0 = 0, Zone_1 = 1 }
 namespace LevelGeneration
 {
     public enum LG_LayerType { MainLayer = 0 }
+
+    public enum LG_GateType { Small, Medium }
 }
 
 namespace Localization
@@ -56,6 +58,7 @@ namespace GameData
         public Vector3 Position { get; set; }
         public uint ChainPuzzle { get; set; }
         public bool UseStaticBioscanPoints { get; set; }
+        public WorldEventConditionPair Condition { get; set; }
 
         /// <summary>The type, then each field that is set, as the game's event log shows it.</summary>
         public override string ToString()
@@ -69,6 +72,15 @@ namespace GameData
             }
             return string.Join(" ", parts);
         }
+    }
+
+    /// <summary>The event runs only while world event condition ConditionIndex equals IsTrue.</summary>
+    public struct WorldEventConditionPair
+    {
+        public int ConditionIndex;
+        public bool IsTrue;
+
+        public override string ToString() => $"{ConditionIndex}:{IsTrue}";
     }
 
     public class ExpeditionInTierData
@@ -90,6 +102,8 @@ namespace GameData
         }
 
         public static T GetBlock(uint id) => s_blocks.Find(b => b.persistentID == id);
+
+        public static string GetBlockName(uint id) => GetBlock(id)?.name;
     }
 
     public class LevelLayoutDataBlock : GameDataBlockBase<LevelLayoutDataBlock> { }

@@ -7,12 +7,78 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Enemies;
 using GameData;
 using GTFO.API;
+using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+
+namespace LevelGeneration
+{
+    public class LG_Layer
+    {
+        public LG_LayerType m_type;
+    }
+
+    public class LG_Area : Il2CppObjectBase
+    {
+        public LG_Zone m_zone;
+    }
+
+    public class LG_Zone : MonoBehaviour
+    {
+        public eDimensionIndex m_dimensionIndex;
+        public LG_Layer m_layer;
+        public eLocalZoneIndex LocalIndex;
+        public Il2CppSystem.Collections.Generic.List<LG_Area> m_areas = new Il2CppSystem.Collections.Generic.List<LG_Area>();
+
+        /// <summary>The level's zone of that dimension, layer and local index, made on first use.</summary>
+        public static LG_Zone Get(eDimensionIndex dimension, LG_LayerType layer, eLocalZoneIndex index)
+        {
+            LG_Zone zone = FindObjectsOfType<LG_Zone>().FirstOrDefault(z => z.m_dimensionIndex == dimension && z.m_layer.m_type == layer && z.LocalIndex == index);
+            if (zone != null) return zone;
+            zone = new GameObject($"Zone_{(int)index} ({dimension}, {layer})").AddComponent<LG_Zone>();
+            zone.m_dimensionIndex = dimension;
+            zone.m_layer = new LG_Layer { m_type = layer };
+            zone.LocalIndex = index;
+            return zone;
+        }
+
+        /// <summary>The zone's area of that index, made (with those before it) on first use.</summary>
+        public LG_Area Area(int index)
+        {
+            while (m_areas.Count <= index) m_areas.Add(new LG_Area { m_zone = this });
+            return m_areas[index];
+        }
+    }
+
+    public class LG_Gate
+    {
+        public LG_Area m_linksFrom;
+        public LG_Area m_linksTo;
+        public LG_GateType Type;
+    }
+
+    public class LG_SecurityDoor : MonoBehaviour
+    {
+        public LG_Gate Gate;
+
+        /// <summary>A door with a frame renderer whose gate leads into the zone's first area.</summary>
+        public static LG_SecurityDoor Place(LG_Zone into, Vector3 position, LG_GateType type, float yaw)
+        {
+            var go = new GameObject($"SecurityDoor_{FindObjectsOfType<LG_SecurityDoor>().Length}");
+            go.transform.position = position;
+            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            go.AddComponent<Renderer>();
+            LG_SecurityDoor door = go.AddComponent<LG_SecurityDoor>();
+            door.Gate = new LG_Gate { m_linksTo = into.Area(0), Type = type };
+            return door;
+        }
+    }
+}
 
 public static class RundownManager
 {
@@ -44,6 +110,11 @@ namespace SNetwork
     {
         public static bool IsMaster { get; set; } = true;
     }
+}
+
+public static class CheckpointManager
+{
+    public static int CheckpointUsage { get; set; }
 }
 
 public static class GameStateManager
@@ -80,6 +151,8 @@ public static class WorldEventManager
     {
         EngineLoop.StartCoroutine(Execute(eData, Math.Max(eData.Delay - currentDuration, 0f)), true);
     }
+
+    public static bool GetCondition(int index) => false;
 
     private static IEnumerator Execute(WardenObjectiveEventData e, float wait)
     {

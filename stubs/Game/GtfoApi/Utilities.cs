@@ -1,9 +1,12 @@
 /*
- * Stand-in for GTFO-API's LiveEdit: a listener over a folder, built on FileSystemWatcher, whose
- * events arrive on a worker thread (a handler that throws is printed, not rethrown).
+ * Stand-in for GTFO-API's utilities: LiveEdit, a listener over a folder built on
+ * FileSystemWatcher, whose events arrive on a worker thread (a handler that throws is printed, not
+ * rethrown); and CoroutineDispatcher, whose level coroutines stop at level cleanup.
  */
 using System;
+using System.Collections;
 using System.IO;
+using UnityEngine;
 
 namespace GTFO.API.Utilities
 {
@@ -11,6 +14,11 @@ namespace GTFO.API.Utilities
     {
         public string FileName { get; set; }
         public string FullPath { get; set; }
+    }
+
+    public static class CoroutineDispatcher
+    {
+        public static void StartInLevelCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(routine, true);
     }
 
     public static class LiveEdit

@@ -21,6 +21,8 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer; }
 
         public static IntPtr NewPointer() => new IntPtr(Interlocked.Increment(ref s_nextPointer));
+
+        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
     }
 }
 

@@ -69,6 +69,9 @@ namespace UnityEngine
             var copy = new GameObject(source.name);
             copy.SetActive(source.activeSelf);
             copy.transform.localPosition = source.transform.localPosition;
+            copy.transform.localRotation = source.transform.localRotation;
+            copy.transform.localScale = source.transform.localScale;
+            copy.layer = source.layer;
             foreach (Component c in source.Components)
             {
                 if (c is Transform) continue;
@@ -103,6 +106,8 @@ namespace UnityEngine
         public Transform transform { get; }
 
         public bool activeSelf { get; private set; } = true;
+
+        public int layer { get; set; }
 
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -223,23 +228,41 @@ namespace UnityEngine
 
         public Vector3 localPosition { get; set; }
 
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+
+        public Vector3 localScale { get; set; } = Vector3.one;
+
         public Transform parent { get; private set; }
 
         public Transform root => parent == null ? this : parent.root;
 
         public Vector3 position
         {
-            get => parent == null ? localPosition : parent.position + localPosition;
-            set => localPosition = parent == null ? value : value - parent.position;
+            get => parent == null ? localPosition : parent.position + parent.rotation * localPosition;
+            set => localPosition = parent == null ? value : Quaternion.Inverse(parent.rotation) * (value - parent.position);
         }
+
+        public Quaternion rotation
+        {
+            get => parent == null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
+        }
+
+        public Vector3 eulerAngles => rotation.eulerAngles;
+
+        /// <summary>The scale in the world (rotation between the levels is not taken into account).</summary>
+        public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             Vector3 world = position;
+            Quaternion worldRotation = rotation;
             parent?.Children.Remove(this);
             parent = newParent;
             newParent?.Children.Add(this);
-            if (worldPositionStays) position = world;
+            if (!worldPositionStays) return;
+            position = world;
+            rotation = worldRotation;
         }
 
         /// <summary>The direct child of that name, or null.</summary>
