@@ -53,9 +53,11 @@ void Run(string[] a, string rest)
         case "level": RundownManager.StartLevel(U(a[1])); break;
         case "cleanup": RundownManager.CleanupLevel(); break;
         case "door":
-            LG_Zone zone = LG_Zone.Get(E<eDimensionIndex>(a[1]), E<LG_LayerType>(a[2]), E<eLocalZoneIndex>(a[3]));
-            LG_SecurityDoor.Place(zone, V(a, 4), a.Length > 7 ? E<LG_GateType>(a[7]) : LG_GateType.Medium, a.Length > 8 ? F(a[8]) : 0f);
+            LG_SecurityDoor.Place(Zone(a), V(a, 4), a.Length > 7 ? E<LG_GateType>(a[7]) : LG_GateType.Medium, a.Length > 8 ? F(a[8]) : 0f);
             break;
+        case "item": CarryItemPickup_Core.Place(Zone(a), int.Parse(a[4]), V(a, 5)); break;
+        case "pickup": Item(a[1]).OnInteractionPickUp(player); Item(a[1]).OnSyncStateChange(ePickupItemStatus.PickedUp, false); break;
+        case "drop": Item(a[1]).OnSyncStateChange(ePickupItemStatus.PlacedInLevel, false); break;
         case "checkpoint": CheckpointManager.CheckpointUsage++; break;
         case "spawn": EnemyAllocator.Current.SpawnEnemy(U(a[1]), a.Length > 4 ? V(a, 2) : Vector3.zero); break;
         case "wake": new ES_HibernateWakeUp { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
@@ -90,6 +92,8 @@ void State(PlayerAgent player)
 
 static string ObjectPath(GameObject go) => (go.transform.parent == null ? "" : ObjectPath(go.transform.parent.gameObject) + "/") + go.name + (go.activeSelf ? "" : " (inactive)");
 static EnemyAgent Enemy(string n) => EnemyAllocator.Current.Spawned[int.Parse(n, CultureInfo.InvariantCulture)];
+static LG_Zone Zone(string[] a) => LG_Zone.Get(E<eDimensionIndex>(a[1]), E<LG_LayerType>(a[2]), E<eLocalZoneIndex>(a[3]));
+static CarryItemPickup_Core Item(string n) => UnityEngine.Object.FindObjectsOfType<CarryItemPickup_Core>()[int.Parse(n, CultureInfo.InvariantCulture)];
 static T E<T>(string s) where T : struct, Enum => Enum.Parse<T>(s, true);
 static uint U(string s) => uint.Parse(s, CultureInfo.InvariantCulture);
 static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

@@ -93,8 +93,8 @@ internal static class BigPickupWatcher
     internal static void Reset()
     {
         // Clears per-spec latches and loop clocks, group overrides and the throttle; the
-        // all-groups flag, registered items, match log and layout-name cache are left as they are.
-        s_activeForLevel = false;
+        // all-groups flag, the level's active flag (set by OnLevelBuildDone, which comes first),
+        // registered items, match log and layout-name cache are left as they are.
         States.Clear();
         EnabledOverrides.Clear();
         _lastPollTime = -999f;
@@ -147,6 +147,20 @@ internal static class BigPickupWatcher
                 if (RegisteredItems[i] != null && RegisteredItems[i].Pointer == item.Pointer) return;
             }
             RegisteredItems.Add(item);
+        }
+        catch { /* 静默 */ }
+    }
+
+    // ---------- 拾取/放置回调（PickupCallbacks 调用）----------
+    internal static void OnItemEvent(CarryItemPickup_Core item, bool held, bool isRecall)
+    {
+        try
+        {
+            // The held state recorded here is what Evaluate reads first for this item.
+            if (item == null || item.Pointer == IntPtr.Zero) return;
+            Register(item);
+            ItemHeld[item.Pointer] = held;
+            Runtime.LogVerbose($"[BPT] item {item.gameObject.name} held={held} recall={isRecall}");
         }
         catch { /* 静默 */ }
     }

@@ -1,12 +1,17 @@
 /*
- * Stand-in for the game's agents: the local player with its infection, and enemies with their
- * allocator and the wake-up and hit-reaction states.
+ * Stand-in for the game's agents: the local player (updated every frame) with its infection, and
+ * enemies with their allocator and the wake-up and hit-reaction states.
  */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameData;
 using UnityEngine;
+
+namespace Agents
+{
+    public enum AgentMode { Agressive }
+}
 
 namespace Enemies
 {
@@ -75,6 +80,9 @@ namespace Player
         public bool Alive { get; set; } = true;
         public Dam_PlayerDamageBase Damage { get; } = new Dam_PlayerDamageBase();
         public Vector3 Position => transform.position;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Update() { }
     }
 
     public static class PlayerManager

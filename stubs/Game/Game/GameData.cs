@@ -18,6 +18,8 @@ namespace LevelGeneration
     public enum LG_LayerType { MainLayer = 0 }
 
     public enum LG_GateType { Small, Medium }
+
+    public enum ePickupItemStatus { PlacedInLevel, PickedUp }
 }
 
 namespace Localization

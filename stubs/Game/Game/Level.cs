@@ -12,9 +12,20 @@ using System.Runtime.CompilerServices;
 using Enemies;
 using GameData;
 using GTFO.API;
+using LevelGeneration;
+using Player;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+
+namespace AIGraph
+{
+    public class AIG_CourseNode
+    {
+        public LG_Zone m_zone;
+        public LG_Area m_area;
+    }
+}
 
 namespace LevelGeneration
 {
@@ -109,6 +120,40 @@ namespace SNetwork
     public static class SNet
     {
         public static bool IsMaster { get; set; } = true;
+    }
+}
+
+public class CarryItemPickup_Core : MonoBehaviour
+{
+    public AIGraph.AIG_CourseNode SpawnNode { get; private set; }
+    public PlayerAgent PickedUpByPlayer { get; private set; }
+    public ePickupItemStatus PickupItemStatus { get; private set; }
+
+    /// <summary>A big pickup lying in that area of the zone.</summary>
+    public static CarryItemPickup_Core Place(LG_Zone zone, int area, Vector3 position)
+    {
+        int number = FindObjectsOfType<CarryItemPickup_Core>().Length;
+        var go = new GameObject($"CarryItem_{number}");
+        go.transform.position = position;
+        CarryItemPickup_Core item = go.AddComponent<CarryItemPickup_Core>();
+        item.SpawnNode = new AIGraph.AIG_CourseNode { m_zone = zone, m_area = zone.Area(area) };
+        Console.WriteLine($"[Game] {go.name} placed as item {number}");
+        return item;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnInteractionPickUp(PlayerAgent player)
+    {
+        PickedUpByPlayer = player;
+        Console.WriteLine($"[Game] {name} picked up");
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSyncStateChange(ePickupItemStatus status, bool isRecall)
+    {
+        PickupItemStatus = status;
+        if (status != ePickupItemStatus.PickedUp) PickedUpByPlayer = null;
+        Console.WriteLine($"[Game] {name} is {status}");
     }
 }
 
