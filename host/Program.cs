@@ -46,7 +46,13 @@ void Run(string[] a, string rest)
     PlayerAgent player = PlayerManager.GetLocalPlayerAgent();
     switch (a[0])
     {
-        case "enemy": EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = U(a[1]), name = a[2] }); break;
+        case "enemy":
+            var enemy = new EnemyDataBlock { persistentID = U(a[1]), name = a[2] };
+            foreach (string[] b in a.Skip(3).Select(b => b.Split(':')))
+                enemy.AI_Abilities.Add(new AbilityData { AbilityPrefab = "EAB_Birthing", AbilityType = E<Agents.AgentAbility>(b[1]), GroupData = b.Length > 2 ? U(b[2]) : 0 });
+            EnemyDataBlock.AddBlock(enemy);
+            break;
+        case "group": EnemyGroupDataBlock.AddBlock(new EnemyGroupDataBlock { persistentID = U(a[1]), name = "Group" + a[1], EnemyIDs = a.Skip(2).Select(U).ToList() }); break;
         case "layout": LevelLayoutDataBlock.AddBlock(new LevelLayoutDataBlock { persistentID = U(a[1]), name = a[2] }); break;
         case "asset": AssetAPI.RegisterAsset(a[1], EngineLoop.CreatePlaceholder(System.IO.Path.GetFileNameWithoutExtension(a[1]), a.Skip(2))); break;
         case "assets": AssetAPI.RaiseAssetBundlesLoaded(); break;
@@ -59,7 +65,8 @@ void Run(string[] a, string rest)
         case "pickup": Item(a[1]).OnInteractionPickUp(player); Item(a[1]).OnSyncStateChange(ePickupItemStatus.PickedUp, false); break;
         case "drop": Item(a[1]).OnSyncStateChange(ePickupItemStatus.PlacedInLevel, false); break;
         case "checkpoint": CheckpointManager.CheckpointUsage++; break;
-        case "spawn": EnemyAllocator.Current.SpawnEnemy(U(a[1]), a.Length > 4 ? V(a, 2) : Vector3.zero); break;
+        case "spawn": EnemyAllocator.Current.SpawnEnemy(U(a[1]), null, Agents.AgentMode.Agressive, a.Length > 4 ? V(a, 2) : Vector3.zero, Quaternion.identity, null, -1); break;
+        case "birth": Console.WriteLine($"[Host] Trigger returned {Enemy(a[1]).GetComponentInChildren<EAB_Birthing>().Trigger()}"); break;
         case "wake": new ES_HibernateWakeUp { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
         case "hit": new ES_Hitreact { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
         case "kill": Enemy(a[1]).Kill(); break;

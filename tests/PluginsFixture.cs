@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Threading;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using Enemies;
 using UnityEngine;
 using Xunit;
 
@@ -54,6 +56,15 @@ public sealed class PluginsFixture
     });
 
     public static void Wait(float seconds) => EngineLoop.Run(seconds);
+
+    public static EnemyAgent Spawn(uint id, float x = 0f) =>
+        EnemyAllocator.Current.SpawnEnemy(id, null, Agents.AgentMode.Agressive, new Vector3(x, 0, 0), Quaternion.identity, null, -1);
+
+    /// <summary>
+    /// VenusRose and EABBirthing both watch DLXCustom/EnemyAbilities, EABBirthing with an 800 ms
+    /// debounce: a test that writes there waits this out, so no reload reaches the next test.
+    /// </summary>
+    public static void SettleWatchers() => Thread.Sleep(1500);
 }
 
 [CollectionDefinition("plugins")]

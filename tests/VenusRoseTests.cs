@@ -35,8 +35,6 @@ public class VenusRoseTests
         AssetAPI.RaiseAssetBundlesLoaded();
     });
 
-    private static EnemyAgent Spawn(uint id) => EnemyAllocator.Current.SpawnEnemy(id, Vector3.zero);
-
     private static Animator FlowerOf(EnemyAgent enemy) => enemy.GetComponentInChildren<Animator>(true);
 
     private static string Wake(EnemyAgent enemy) => Capture(() => new ES_HibernateWakeUp { m_enemyAgent = enemy }.Enter());
@@ -64,6 +62,7 @@ public class VenusRoseTests
             log = Capture(RoseConfig.Load);
             Assert.Contains("(profiles=1)", log);
             Assert.DoesNotContain("WARNING", log);
+            Assert.Equal(99u, RoseConfig.Profiles[0].EnemyPersistentID);
         }
         finally
         {
@@ -83,6 +82,7 @@ public class VenusRoseTests
             Assert.True(SpinWait.SpinUntil(() => RoseConfig.Profiles.Count == 1, 5000));
             File.WriteAllText(file, original);
             Assert.True(SpinWait.SpinUntil(() => RoseConfig.Profiles.Count == 6, 5000));
+            SettleWatchers();
         });
     }
 

@@ -215,6 +215,27 @@ internal static class Injector
         }
     }
 
+    /// <summary>
+    /// 由 EnemyAgent.Setup 后处理调用：对候选敌人，把第一个匹配的规格写入它的每个 EAB_Birthing 组件。
+    /// </summary>
+    internal static void ApplyToEnemy(EnemyAgent enemy)
+    {
+        EnemyDataBlock? data = null;
+        try { data = enemy.EnemyData; } catch { }
+        // Candidates are rebuilt by ApplyDataTuning; any other enemy keeps its vanilla values.
+        if (data == null || !s_candidateEnemyIds.Contains(data.persistentID)) return;
+
+        // Specs are tried in config order and the first match is applied, as in ResolveSpec.
+        BirthingSpec? spec = null;
+        for (int s = 0; s < ConfigManager.Specs.Count && spec == null; s++)
+            if (MatchesEnemy(ConfigManager.Specs[s], data)) spec = ConfigManager.Specs[s];
+        if (spec == null) return;
+
+        var abilities = enemy.GetComponentsInChildren<EAB_Birthing>(true);
+        for (int i = 0; i < abilities.Length; i++)
+            ApplyToAbility(abilities[i], spec, data, i, abilities.Length);
+    }
+
     /// <summary>反射取字段（沿继承链向上查找）。</summary>
     private static FieldInfo? GetField(Type type, string name)
     {

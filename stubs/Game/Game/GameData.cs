@@ -103,6 +103,9 @@ namespace GameData
             s_blocks.Add(block);
         }
 
+        /// <summary>Every block added so far; empty before the game's data is loaded.</summary>
+        public static T[] GetAllBlocks() => s_blocks.ToArray();
+
         public static T GetBlock(uint id) => s_blocks.Find(b => b.persistentID == id);
 
         public static string GetBlockName(uint id) => GetBlock(id)?.name;
@@ -110,5 +113,22 @@ namespace GameData
 
     public class LevelLayoutDataBlock : GameDataBlockBase<LevelLayoutDataBlock> { }
 
-    public class EnemyDataBlock : GameDataBlockBase<EnemyDataBlock> { }
+    public class EnemyDataBlock : GameDataBlockBase<EnemyDataBlock>
+    {
+        public Il2CppSystem.Collections.Generic.List<AbilityData> AI_Abilities = new Il2CppSystem.Collections.Generic.List<AbilityData>();
+    }
+
+    public class AbilityData
+    {
+        public string AbilityPrefab;
+        public Agents.AgentAbility AbilityType;
+        public float Cooldown;
+        /// <summary>The group that the ability's prefab births (its EAB_Birthing.m_groupData).</summary>
+        public uint GroupData;
+    }
+
+    public class EnemyGroupDataBlock : GameDataBlockBase<EnemyGroupDataBlock>
+    {
+        public List<uint> EnemyIDs = new List<uint>();
+    }
 }
