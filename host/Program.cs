@@ -54,7 +54,7 @@ void Run(string[] a, string rest)
             break;
         case "group": EnemyGroupDataBlock.AddBlock(new EnemyGroupDataBlock { persistentID = U(a[1]), name = "Group" + a[1], EnemyIDs = a.Skip(2).Select(U).ToList() }); break;
         case "layout": LevelLayoutDataBlock.AddBlock(new LevelLayoutDataBlock { persistentID = U(a[1]), name = a[2] }); break;
-        case "asset": AssetAPI.RegisterAsset(a[1], EngineLoop.CreatePlaceholder(System.IO.Path.GetFileNameWithoutExtension(a[1]), a.Skip(2))); break;
+        case "asset": AssetAPI.RegisterAsset(a[1], EngineLoop.CreatePlaceholder(Path.GetFileNameWithoutExtension(a[1]), a.Skip(2))); break;
         case "assets": AssetAPI.RaiseAssetBundlesLoaded(); break;
         case "level": RundownManager.StartLevel(U(a[1])); break;
         case "cleanup": RundownManager.CleanupLevel(); break;
@@ -87,8 +87,11 @@ void Run(string[] a, string rest)
 
 void State(PlayerAgent player)
 {
-    foreach (EnemyAgent e in EnemyAllocator.Current.Spawned)
-        Console.WriteLine($"enemy {EnemyAllocator.Current.Spawned.IndexOf(e)} id={e.EnemyDataID} name={e.name} alive={e.Alive}");
+    for (int i = 0; i < EnemyAllocator.Current.Spawned.Count; i++)
+    {
+        EnemyAgent e = EnemyAllocator.Current.Spawned[i];
+        Console.WriteLine($"enemy {i} id={e.EnemyDataID} name={e.name} alive={e.Alive}");
+    }
     foreach (Animator animator in UnityEngine.Object.FindObjectsOfType<Animator>())
         Console.WriteLine($"animator {ObjectPath(animator.gameObject)} state={animator.StateName ?? "-"}");
     foreach (FogSphereAllocator s in FogSphereAllocator.Allocated)
