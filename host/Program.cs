@@ -49,7 +49,10 @@ void Run(string[] a, string rest)
         case "enemy":
             var enemy = new EnemyDataBlock { persistentID = U(a[1]), name = a[2] };
             foreach (string[] b in a.Skip(3).Select(b => b.Split(':')))
-                enemy.AI_Abilities.Add(new AbilityData { AbilityPrefab = "EAB_Birthing", AbilityType = E<Agents.AgentAbility>(b[1]), GroupData = b.Length > 2 ? U(b[2]) : 0 });
+            {
+                if (b[0] == "model") enemy.ModelPrefab = b[1];
+                else enemy.AI_Abilities.Add(new AbilityData { AbilityPrefab = "EAB_Birthing", AbilityType = E<Agents.AgentAbility>(b[1]), GroupData = b.Length > 2 ? U(b[2]) : 0 });
+            }
             EnemyDataBlock.AddBlock(enemy);
             break;
         case "group": EnemyGroupDataBlock.AddBlock(new EnemyGroupDataBlock { persistentID = U(a[1]), name = "Group" + a[1], EnemyIDs = a.Skip(2).Select(U).ToList() }); break;

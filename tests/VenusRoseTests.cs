@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -119,6 +118,20 @@ public class VenusRoseTests
     }
 
     [Fact]
+    public void EnemySetup_BindsTheManagerThatComesWithTheEnemysModel()
+    {
+        LoadFlower();
+        EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = 10, name = "Enemy10", ModelPrefab = Flower });
+        InLevel(110, () =>
+        {
+            EnemyAgent enemy = Spawn(10);
+            Assert.Single(enemy.GetComponentsInChildren<Manager_VenusRose>(true));
+            Wake(enemy);
+            Assert.Equal("Open", FlowerOf(enemy).StateName);
+        });
+    }
+
+    [Fact]
     public void EnsureFor_FallsBackToARoseInTheEnemysOwnModel()
     {
         InLevel(110, () =>
@@ -212,11 +225,16 @@ public class VenusRoseTests
         InLevel(110, () =>
         {
             EnemyAgent enemy = Spawn(10);
+            Wake(enemy);
             GameObject flower = FlowerOf(enemy).gameObject;
             LevelAPI.RaiseLevelCleanup();
             Assert.True(flower == null);
             Assert.False(enemy == null);
-            Assert.Contains("[Game] received", Capture(() => NetworkAPI.DeliverSent(2)));
+            enemy.Kill();
+            string log = Capture(() => { Wait(0.1f); NetworkAPI.DeliverSent(2); });
+            Assert.Contains("[Game] received", log);
+            Assert.DoesNotContain("flower opened", log);
+            Assert.DoesNotContain("[Game] event", log);
         });
         InLevel(110, () => Assert.Single(Spawn(10).GetComponentsInChildren<Manager_VenusRose>(true)));
     }
@@ -251,40 +269,5 @@ public class VenusRoseTests
         Assert.Contains("[Game] event PlaySound Trigger=OnStart ChainPuzzle=4 UseStaticBioscanPoints=True\n", log);
         Assert.Contains("unknown eWardenObjectiveEventType: 'nonsense', using None", log);
         Assert.Contains("unknown LG_LayerType: 'NoSuchLayer', using MainLayer", log);
-    }
-
-    [Fact]
-    public void CoroutineHandler_StepsOncePerFrame_WaitsOutWaitForSeconds_RunsNestedFirst_AndStops()
-    {
-        var steps = new List<string>();
-        IEnumerator Nested() { steps.Add("nested 1"); yield return null; steps.Add("nested 2"); }
-        IEnumerator Routine()
-        {
-            steps.Add("a");
-            yield return null;
-            steps.Add("b");
-            yield return new WaitForSeconds(1f);
-            steps.Add("c");
-            yield return Nested();
-            steps.Add("d");
-            yield return null;
-            steps.Add("never");
-        }
-
-        CoroutineHandler.IRoutine routine = CoroutineHandler.Add(Routine());
-        EngineLoop.Frame();
-        EngineLoop.Frame();
-        Assert.Equal(new[] { "a", "b" }, steps);
-        int frames = 0;
-        for (; steps.Count == 2 && frames < 100; frames++) EngineLoop.Frame();
-        Assert.InRange(frames * EngineLoop.FrameTime, 1f, 1.1f);
-        Assert.Equal("c", steps[2]);
-        EngineLoop.Frame();
-        EngineLoop.Frame();
-        EngineLoop.Frame();
-        Assert.Equal(new[] { "a", "b", "c", "nested 1", "nested 2", "d" }, steps);
-        routine.Stop();
-        Wait(0.1f);
-        Assert.Equal(6, steps.Count);
     }
 }

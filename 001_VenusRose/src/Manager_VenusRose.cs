@@ -3,10 +3,12 @@
  * separate flower copy attached to the enemy or on a 'rose' child of the enemy's own model. Once
  * bound it holds the owner's matching profiles, shows the flower's tentacles only when one of them
  * asks for it, plays the open and close states and sends each change to the other players, and
- * raises OnDead once when the owner dies. Bound managers are kept in one static list, which level
- * cleanup empties after destroying the separate flowers.
+ * raises OnDead once when the owner dies, from a routine that CoroutineHandler drives. Bound
+ * managers are kept in one static list, which level cleanup empties after stopping their routines
+ * and destroying the separate flowers.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Enemies;
 using GTFO.API;
@@ -44,14 +46,20 @@ public class Manager_VenusRose : MonoBehaviour
     private GameObject m_separateFlower;
     private bool m_open;
     private bool m_deadRaised;
+    private CoroutineHandler.IRoutine m_deathWatch;
 
     public Manager_VenusRose(IntPtr ptr) : base(ptr) { }
 
-    /// <summary>The manager already on that enemy, in its model or in a flower attached to it.</summary>
+    /// <summary>
+    /// The manager already on that enemy, in its model or in a flower attached to it; one that came
+    /// with the model and has no owner yet is bound to the enemy.
+    /// </summary>
     public static Manager_VenusRose FindFor(EnemyAgent enemy)
     {
         if (enemy == null) return null;
-        return enemy.GetComponentInChildren<Manager_VenusRose>(true);
+        Manager_VenusRose m = enemy.GetComponentInChildren<Manager_VenusRose>(true);
+        if (m != null && m.m_owner == null) m.Bind(enemy);
+        return m;
     }
 
     public static Manager_VenusRose EnsureFor(EnemyAgent enemy)
@@ -106,6 +114,8 @@ public class Manager_VenusRose : MonoBehaviour
         m_owner = enemy;
         Profiles = RoseConfig.ResolveAll(enemy.EnemyDataID);
         if (!s_managers.Contains(this)) s_managers.Add(this);
+        m_deathWatch?.Stop();
+        m_deathWatch = CoroutineHandler.Add(WaitForOwnerDeath());
         // The flower is the object holding its Animator, found from the rose upwards; without
         // one, the rose itself.
         m_animator = GetComponentInParent<Animator>();
@@ -150,18 +160,21 @@ public class Manager_VenusRose : MonoBehaviour
         }
     }
 
-    private void Update()
+    [HideFromIl2Cpp]
+    private IEnumerator WaitForOwnerDeath()
     {
-        if (m_deadRaised || m_owner == null || m_owner.Alive) return;
+        while (m_owner != null && m_owner.Alive) yield return null;
+        if (m_deadRaised || m_owner == null) yield break;
         m_deadRaised = true;
         OnDead?.Invoke(this);
     }
 
-    /// <summary>At level cleanup: destroys the separate flowers and forgets every manager.</summary>
+    /// <summary>At level cleanup: stops the death routines, destroys the separate flowers and forgets every manager.</summary>
     public static void CleanupAll()
     {
         foreach (Manager_VenusRose m in s_managers)
         {
+            m.m_deathWatch?.Stop();
             if (m != null && m.m_separateFlower != null) UnityEngine.Object.Destroy(m.m_separateFlower);
         }
         s_managers.Clear();

@@ -49,7 +49,7 @@ namespace Enemies
         /// <summary>Every enemy spawned this level; its index is its number.</summary>
         public readonly List<EnemyAgent> Spawned = new List<EnemyAgent>();
 
-        /// <summary>An enemy of that block, with an EAB_Birthing for each of its abilities, set up.</summary>
+        /// <summary>An enemy of that block, with a copy of its model and an EAB_Birthing for each of its abilities, set up.</summary>
         public EnemyAgent SpawnEnemy(uint persistentID, AIG_CourseNode courseNode, AgentMode mode, Vector3 position,
             Quaternion rotation, EnemyGroup group, int placementIndex)
         {
@@ -62,6 +62,8 @@ namespace Enemies
             enemy.EnemyData = data;
             enemy.CourseNode = courseNode;
             enemy.GlobalID = (ushort)Spawned.Count;
+            GameObject model = data.ModelPrefab == null ? null : GTFO.API.AssetAPI.GetLoadedAsset<GameObject>(data.ModelPrefab);
+            if (model != null) UnityEngine.Object.Instantiate(model).transform.SetParent(go.transform, false);
             foreach (AbilityData ability in data.AI_Abilities)
             {
                 var child = new GameObject(ability.AbilityPrefab);

@@ -116,6 +116,8 @@ namespace GameData
     public class EnemyDataBlock : GameDataBlockBase<EnemyDataBlock>
     {
         public Il2CppSystem.Collections.Generic.List<AbilityData> AI_Abilities = new Il2CppSystem.Collections.Generic.List<AbilityData>();
+        /// <summary>The AssetAPI path of the model that SpawnEnemy puts a copy of under the enemy; null for none.</summary>
+        public string ModelPrefab;
     }
 
     public class AbilityData
