@@ -69,7 +69,7 @@ void Run(string[] a, string rest)
         case "drop": Item(a[1]).OnSyncStateChange(ePickupItemStatus.PlacedInLevel, false); break;
         case "checkpoint": CheckpointManager.CheckpointUsage++; break;
         case "spawn": EnemyAllocator.Current.SpawnEnemy(U(a[1]), null, Agents.AgentMode.Agressive, a.Length > 4 ? V(a, 2) : Vector3.zero, Quaternion.identity, null, -1); break;
-        case "birth": Console.WriteLine($"[Host] Trigger returned {Enemy(a[1]).GetComponentInChildren<EAB_Birthing>().Trigger()}"); break;
+        case "birth": Console.WriteLine($"[Host] Trigger returned {Enemy(a[1]).GetComponentsInChildren<EAB_Birthing>()[a.Length > 2 ? int.Parse(a[2]) : 0].Trigger()}"); break;
         case "wake": new ES_HibernateWakeUp { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
         case "hit": new ES_Hitreact { m_enemyAgent = Enemy(a[1]) }.Enter(); break;
         case "kill": Enemy(a[1]).Kill(); break;

@@ -162,6 +162,36 @@ public class EABBirthingTests
     }
 
     [Fact]
+    public void Tuning_EachBirthingAbilityTakesTheFirstSpecOfItsOwnType()
+    {
+        var twin = new EnemyDataBlock { persistentID = 25, name = "Twin" };
+        foreach (AgentAbility type in new[] { (AgentAbility)5, AgentAbility.ShooterCharge })
+            twin.AI_Abilities.Add(new AbilityData { AbilityPrefab = "EAB_Birthing", AbilityType = type, GroupData = 70 });
+        EnemyDataBlock.AddBlock(twin);
+        string original = System.IO.File.ReadAllText(File);
+        try
+        {
+            System.IO.File.WriteAllText(File, "[ { \"TargetEnemies\": [ 25 ], \"AbilityType\": 5, \"ChildrenGroupID\": 40 }, { \"TargetEnemies\": [ 25 ], \"AbilityType\": 13, \"ChildrenGroupID\": 41 } ]");
+            SettleWatchers();
+            Capture(ConfigManager.LoadOrCreate);
+            InLevel(120, () =>
+            {
+                EAB_Birthing[] abilities = Spawn(25).GetComponentsInChildren<EAB_Birthing>();
+                Assert.Equal(new uint[] { 40, 41 }, abilities.Select(a => a.m_groupData));
+                abilities[1].Trigger();
+                Wait(1.1f);
+                Assert.Equal(2, Spawned(31));
+            });
+        }
+        finally
+        {
+            System.IO.File.WriteAllText(File, original);
+            SettleWatchers();
+            Capture(ConfigManager.LoadOrCreate);
+        }
+    }
+
+    [Fact]
     public void Cleanup_ResetsCooldownsBatchesAndThePendingBirth()
     {
         InLevel(120, () =>

@@ -114,7 +114,6 @@ namespace EABBirthing
                     LoadFromContent(content, FilePrefix + ".json");
 
                 Plugin.Log?.LogInfo($"[EAB] 配置已加载：{Specs.Count} 条（{root}）");
-                Plugin.Log?.LogInfo($"[EAB] 配置已加载：{Specs.Count} 条（{root}）");
 
                 // Runs after every pass that doesn't throw, even when the read failed or no specs
                 // were accepted.

@@ -216,7 +216,7 @@ internal static class Injector
     }
 
     /// <summary>
-    /// 由 EnemyAgent.Setup 后处理调用：对候选敌人，把第一个匹配的规格写入它的每个 EAB_Birthing 组件。
+    /// 由 EnemyAgent.Setup 后处理调用：对候选敌人的每个 EAB_Birthing 组件，写入第一个匹配其能力类型的规格。
     /// </summary>
     internal static void ApplyToEnemy(EnemyAgent enemy)
     {
@@ -225,15 +225,16 @@ internal static class Injector
         // Candidates are rebuilt by ApplyDataTuning; any other enemy keeps its vanilla values.
         if (data == null || !s_candidateEnemyIds.Contains(data.persistentID)) return;
 
-        // Specs are tried in config order and the first match is applied, as in ResolveSpec.
-        BirthingSpec? spec = null;
-        for (int s = 0; s < ConfigManager.Specs.Count && spec == null; s++)
-            if (MatchesEnemy(ConfigManager.Specs[s], data)) spec = ConfigManager.Specs[s];
-        if (spec == null) return;
-
+        // Each ability takes the first spec, in config order, that targets the enemy and matches
+        // the ability's type, as ResolveSpec chooses.
         var abilities = enemy.GetComponentsInChildren<EAB_Birthing>(true);
         for (int i = 0; i < abilities.Length; i++)
-            ApplyToAbility(abilities[i], spec, data, i, abilities.Length);
+        {
+            int type = -1;
+            try { type = (int)abilities[i].m_abilityType; } catch { }
+            BirthingSpec? spec = ConfigManager.Specs.Find(s => MatchesEnemy(s, data) && (s.AbilityType < 0 || s.AbilityType == type));
+            if (spec != null) ApplyToAbility(abilities[i], spec, data, i, abilities.Length);
+        }
     }
 
     /// <summary>反射取字段（沿继承链向上查找）。</summary>

@@ -39,7 +39,7 @@ public class Plugin : BasePlugin
             harmony.PatchAll(typeof(Patch_EnemyAgentSetup));
             Patch_EnemyGroupSpawn.Inject(harmony);
         }
-        catch (Exception e) { Log.LogError($"[EAB] patch failed: {e}"); }
+        catch (Exception e) { Log.LogError($"[EAB] 补丁失败：{e}"); }
 
         LevelAPI.OnLevelCleanup += Injector.OnLevelCleanup;
         AssetAPI.OnAssetBundlesLoaded += ConfigManager.LoadOrCreate;
