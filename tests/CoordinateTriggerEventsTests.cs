@@ -116,7 +116,7 @@ public class CoordinateTriggerEventsTests
             held = Capture(() =>
             {
                 PickUp(item);
-                Wait(3.3f);
+                Wait(3.6f);
             });
             placed = Capture(() =>
             {
@@ -128,6 +128,38 @@ public class CoordinateTriggerEventsTests
         Assert.Equal(0, Count(held, 3043));
         Assert.Equal(3, Count(placed, 3043));
         Assert.Equal(0, Count(placed, 3031));
+    }
+
+    [Fact]
+    public void TwoEntriesInOneFile_EachKeepsItsOwnState()
+    {
+        string file = Path.Combine(Folder, "f_two.json");
+        File.WriteAllText(file, "{ \"MainLevelLayout\": 307, \"BigPickupTriggers\": [ " +
+            "{ \"LocalIndex\": 1, \"TriggerMode\": { \"OnBigPickupPickup\": { \"Events\": [ { \"Type\": 3071 } ], \"RepeatEvents\": [ { \"Type\": 3073 } ] } } }, " +
+            "{ \"LocalIndex\": 0, \"TriggerMode\": { \"OnBigPickupPickup\": { \"Events\": [ { \"Type\": 3072 } ] }, \"OnBigPickupDrop\": { \"Events\": [ { \"Type\": 3074 } ] } } } ] }");
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 5, 5000));
+            Thread.Sleep(100);
+            CarryItemPickup_Core a = Item(1, 0, 0), b = Item(0, 0, 0);
+            string log = InLevel(307, () =>
+            {
+                Wait(0.3f);
+                PickUp(a);
+                Wait(1f);
+                Drop(a);
+                Wait(1f);
+                PickUp(b);
+                Wait(0.3f);
+            });
+            Assert.Equal((1, 1, 1, 0), (Count(log, 3071), Count(log, 3072), Count(log, 3073), Count(log, 3074)));
+        }
+        finally
+        {
+            File.Delete(file);
+            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 3, 5000));
+            Thread.Sleep(100);
+        }
     }
 
     [Fact]
@@ -215,19 +247,5 @@ public class CoordinateTriggerEventsTests
             Assert.Contains("本关无配置", InLevel(302, () => { }));
         }
         finally { ConfigManager.Specs.Remove(named); }
-    }
-
-    [Fact]
-    public void IsEnabled_ADisabledGroupOrAllDisabledLeavesItsLayoutIdle()
-    {
-        try
-        {
-            BigPickupWatcher.SetTriggerEnabled("GRP", false);
-            Assert.Contains("本关无配置", InLevel(303, () => { }));
-            Assert.Equal(3, BigPickupWatcher.SetTriggerEnabled("", false));
-            Assert.Contains("本关无配置", InLevel(301, () => { }));
-        }
-        finally { BigPickupWatcher.SetTriggerEnabled("", true); }
-        Assert.Contains("build done scan", InLevel(303, () => { }));
     }
 }

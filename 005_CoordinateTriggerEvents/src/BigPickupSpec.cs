@@ -1,7 +1,7 @@
 /*
  * One trigger of a BigPickupTriggers file, as ConfigManager.ParseSpec builds it: the file it came
- * from (which also keys its state), the layouts it applies to, the zone and instance index of its
- * item, its group name for enabling, and the rules of each trigger mode under the mode's name.
+ * from, the layouts it applies to, the zone and instance index of its item, its group name for
+ * enabling, and the rules of each trigger mode under the mode's name.
  */
 using System.Collections.Generic;
 using LevelGeneration;

@@ -58,9 +58,9 @@ internal static class BigPickupWatcher
         public float NextPlacedLoop;
     }
     /// <summary>
-    /// Keyed by spec FilePath ignoring case, so specs that share a path also share one state.
+    /// Keyed by the spec itself, so each trigger of a file has its own state.
     /// </summary>
-    private static readonly Dictionary<string, SpecState> States = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<BigPickupSpec, SpecState> States = new();
 
     // 区域开关覆盖：filter 名(不区分大小写) -> 是否启用；空 filter = 全部
     private static readonly Dictionary<string, bool> EnabledOverrides = new(StringComparer.OrdinalIgnoreCase);
@@ -397,18 +397,18 @@ internal static class BigPickupWatcher
     }
 
     /// <summary>
-    /// Holds the last diagnostic line per spec FilePath, so the 0.2 s poll logs a match only when
-    /// it changes.
+    /// Holds the last diagnostic line per spec, so the 0.2 s poll logs a match only when it
+    /// changes.
     /// </summary>
-    private static readonly Dictionary<string, string> LastMatchLog = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<BigPickupSpec, string> LastMatchLog = new();
 
     private static void LogMatchOnce(BigPickupSpec spec, CarryItemPickup_Core item, int total, int index)
     {
         try
         {
             string diag = $"name={item.gameObject.name} area={GetAreaIndex(item.SpawnNode)} pos={SafePosition(item)} total={total} index={index}";
-            if (LastMatchLog.TryGetValue(spec.FilePath, out var prev) && prev == diag) return;
-            LastMatchLog[spec.FilePath] = diag;
+            if (LastMatchLog.TryGetValue(spec, out var prev) && prev == diag) return;
+            LastMatchLog[spec] = diag;
             Runtime.LogVerbose($"[BPT] match '{spec.FilePath}' -> {diag}");
         }
         catch { /* ignore */ }
@@ -509,10 +509,10 @@ internal static class BigPickupWatcher
 
     private static SpecState GetState(BigPickupSpec spec)
     {
-        if (!States.TryGetValue(spec.FilePath, out var state))
+        if (!States.TryGetValue(spec, out var state))
         {
             state = new SpecState();
-            States[spec.FilePath] = state;
+            States[spec] = state;
         }
         return state;
     }
