@@ -450,9 +450,10 @@ namespace SecDoorBarrier
                     if (f.IndexOf("barrier", StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
 
+                    UnityEngine.AssetBundle ab = null;
                     try
                     {
-                        var ab = UnityEngine.AssetBundle.LoadFromFile(f);
+                        ab = UnityEngine.AssetBundle.LoadFromFile(f);
                         if (ab == null) continue;
 
                         // When the exact path is not in a bundle, the first GameObject among all
@@ -472,6 +473,9 @@ namespace SecDoorBarrier
                         }
                     }
                     catch { }
+                    // The bundle is let go once searched (its loaded assets stay), so it can be
+                    // opened again for the other prefab.
+                    finally { if (ab != null) ab.Unload(false); }
                 }
             }
             catch { }

@@ -3,7 +3,8 @@
  * here: Play records the state it was asked for (by hash; StringToHash remembers each name so the
  * host can print it) and the time it started, taken as a clip of one second. A Renderer draws
  * nothing: its bounds are a unit cube at its object, scaled, and it counts as visible while
- * enabled and active. The engine's bundle format is not rebuilt, so no bundle loads.
+ * enabled and active. The engine's bundle format is not rebuilt, so no bundle loads (and Unload
+ * has nothing to let go).
  */
 using System;
 using System.Collections.Generic;
@@ -75,5 +76,7 @@ namespace UnityEngine
         public Object LoadAsset(string name) => null;
 
         public Object[] LoadAllAssets() => Array.Empty<Object>();
+
+        public void Unload(bool unloadAllLoadedObjects) { }
     }
 }
