@@ -40,6 +40,13 @@ public class CoordinateTriggerEventsTests
 
     private static BigPickupSpec SpecOf(string file) => ConfigManager.Specs.Single(s => Path.GetFileName(s.FilePath) == file);
 
+    /// <summary>Runs a frame, in which the ticker takes a reload the watcher handed over.</summary>
+    private static bool ReloadedTo(int count)
+    {
+        Wait(0.02f);
+        return ConfigManager.Specs.Count == count;
+    }
+
     [Fact]
     public void Load_ReadsEveryFileButTemplates_WritesTheTemplate_AndSkipsABrokenFile()
     {
@@ -61,10 +68,13 @@ public class CoordinateTriggerEventsTests
                 File.WriteAllText(file, "{ \"MainLevelLayout\": 306, \"BigPickupTriggers\": [ {}" + new string(' ', i) + "] }");
                 Thread.Sleep(200);
             }
-            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 4, 5000));
+            // No frame runs meanwhile, so the specs that game code reads stay as they were.
+            Thread.Sleep(1500);
+            Assert.Equal(3, ConfigManager.Specs.Count);
+            Assert.True(SpinWait.SpinUntil(() => ReloadedTo(4), 5000));
             Thread.Sleep(1000);
             File.Delete(file);
-            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 3, 5000));
+            Assert.True(SpinWait.SpinUntil(() => ReloadedTo(3), 5000));
             Thread.Sleep(100);
         });
         Assert.Equal(2, log.Split('\n').Count(l => l.Contains("[BPT] config changed, reloading")));
@@ -139,7 +149,7 @@ public class CoordinateTriggerEventsTests
             "{ \"LocalIndex\": 0, \"TriggerMode\": { \"OnBigPickupPickup\": { \"Events\": [ { \"Type\": 3072 } ] }, \"OnBigPickupDrop\": { \"Events\": [ { \"Type\": 3074 } ] } } } ] }");
         try
         {
-            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 5, 5000));
+            Assert.True(SpinWait.SpinUntil(() => ReloadedTo(5), 5000));
             Thread.Sleep(100);
             CarryItemPickup_Core a = Item(1, 0, 0), b = Item(0, 0, 0);
             string log = InLevel(307, () =>
@@ -157,7 +167,7 @@ public class CoordinateTriggerEventsTests
         finally
         {
             File.Delete(file);
-            Assert.True(SpinWait.SpinUntil(() => ConfigManager.Specs.Count == 3, 5000));
+            Assert.True(SpinWait.SpinUntil(() => ReloadedTo(3), 5000));
             Thread.Sleep(100);
         }
     }

@@ -2,10 +2,10 @@
  * Finds a config folder under the path exposed by MTFO, writes a template there if none exists,
  * and parses every other JSON file below it into BigPickupSpec entries held in the shared Specs
  * list. Reload clears and rebuilds that list from disk. HookFileWatcher adds a live-edit listener
- * whose events are collapsed into one delayed Reload followed by BigPickupWatcher.Reset. The
- * folder is cached after it is first resolved, so MTFO is only probed by reflection until a path
- * is found. Parsing is lenient: malformed fields fall back to defaults, and a broken file is
- * logged and skipped.
+ * whose events are collapsed into one delayed Reload followed by BigPickupWatcher.Reset, which
+ * BigPickupTicker runs on the main thread. The folder is cached after it is first resolved, so
+ * MTFO is only probed by reflection until a path is found. Parsing is lenient: malformed fields
+ * fall back to defaults, and a broken file is logged and skipped.
  */
 using System;
 using System.Collections.Generic;
@@ -34,6 +34,11 @@ internal static class ConfigManager
     /// Each file event replaces this timer, so only the most recent one is live.
     /// </summary>
     private static System.Threading.Timer? s_debounce;
+    /// <summary>
+    /// The reload the debounce timer hands over; RunPendingReload takes it on the main thread, so
+    /// Specs and the watcher's state never change while game code reads them.
+    /// </summary>
+    private static Action? s_pendingReload;
     /// <summary>
     /// Rebuilt in place by Reload; readers keep this same list instance, so it is cleared rather
     /// than reassigned.
@@ -157,8 +162,9 @@ internal static class ConfigManager
             if ((e.FileName ?? "").StartsWith("Template", StringComparison.OrdinalIgnoreCase)) return;
             s_debounce?.Dispose();
             // A burst of saves less than 800 ms apart ends in a single reload 800 ms after the
-            // last event. The callback runs on a thread-pool thread.
-            s_debounce = new System.Threading.Timer(_ =>
+            // last event. The callback runs on a thread-pool thread, so it only hands the reload
+            // over, and the ticker's next frame runs it.
+            s_debounce = new System.Threading.Timer(_ => s_pendingReload = () =>
             {
                 try
                 {
@@ -172,6 +178,8 @@ internal static class ConfigManager
         }
         catch { }
     }
+
+    internal static void RunPendingReload() => System.Threading.Interlocked.Exchange(ref s_pendingReload, null)?.Invoke();
 
     // ---- JSON parser ----
 
