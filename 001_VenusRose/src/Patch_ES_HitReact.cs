@@ -19,30 +19,17 @@ namespace VenusRose
 				// AccessTools.Method also finds non-public members. A null result skips patching
 				// with an error log rather than throwing.
 				System.Reflection.MethodInfo method = AccessTools.Method(typeof(ES_Hitreact), "Enter");
-				if (method == (System.Reflection.MethodInfo)null)
+				if (method == null)
 				{
-					VenusRosePlugin.Log?.LogError((object)"[VenusRose] ES_Hitreact.Enter not found");
+					VenusRosePlugin.Log?.LogError("[VenusRose] ES_Hitreact.Enter not found");
 					return;
 				}
-				harmony.Patch((System.Reflection.MethodBase)method, (HarmonyMethod)null, new HarmonyMethod(AccessTools.Method(typeof(Patch_ES_HitReact), "Postfix", (Type[])null, (Type[])null)), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-				VenusRosePlugin.Log?.LogInfo((object)"[VenusRose] patched ES_Hitreact.Enter");
+				harmony.Patch(method, postfix: new HarmonyMethod(AccessTools.Method(typeof(Patch_ES_HitReact), "Postfix")));
+				VenusRosePlugin.Log?.LogInfo("[VenusRose] patched ES_Hitreact.Enter");
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				BepInEx.Logging.ManualLogSource log = VenusRosePlugin.Log;
-				if (log != null)
-				{
-					// The handler takes the literal length (35 characters) and the number of
-					// formatted values. Its flag is false when error logging is filtered out, so
-					// the appends are skipped.
-					BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler val = new BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler(35, 1, out var flag);
-					if (flag)
-					{
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendLiteral("[VenusRose] patch hitreact failed: ");
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendFormatted<Exception>(arg);
-					}
-					log.LogError(val);
-				}
+				VenusRosePlugin.Log?.LogError($"[VenusRose] patch hitreact failed: {e}");
 			}
 		}
 
@@ -54,33 +41,23 @@ namespace VenusRose
 		{
 			try
 			{
-				EnemyAgent enemyAgent = ((ES_Base)__instance).m_enemyAgent;
+				EnemyAgent enemyAgent = __instance.m_enemyAgent;
 				// ResolveAll builds a fresh list on every hit. An enemy with no enabled profile
 				// for its ID and the active level stops here, before any component work.
-				if (!((UnityEngine.Object)enemyAgent == (UnityEngine.Object)null) && RoseConfig.ResolveAll(enemyAgent.EnemyDataID).Count != 0)
+				if (enemyAgent != null && RoseConfig.ResolveAll(enemyAgent.EnemyDataID).Count != 0)
 				{
-					Manager_VenusRose manager_VenusRose = Manager_VenusRose.EnsureFor(enemyAgent);
-					if (!((UnityEngine.Object)manager_VenusRose == (UnityEngine.Object)null))
+					Manager_VenusRose manager = Manager_VenusRose.EnsureFor(enemyAgent);
+					if (manager != null)
 					{
-						manager_VenusRose.SyncTryClose();
+						manager.SyncTryClose();
 					}
 				}
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
 				// Exceptions are caught here so a fault is logged, with only its message, rather
 				// than propagating into the game's hit-reaction call.
-				BepInEx.Logging.ManualLogSource log = VenusRosePlugin.Log;
-				if (log != null)
-				{
-					BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler val = new BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler(30, 1, out var flag);
-					if (flag)
-					{
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendLiteral("[VenusRose] hitreact postfix: ");
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendFormatted<string>(arg.Message);
-					}
-					log.LogError(val);
-				}
+				VenusRosePlugin.Log?.LogError($"[VenusRose] hitreact postfix: {e.Message}");
 			}
 		}
 	}

@@ -1,7 +1,6 @@
 /*
- * Stand-in for what the plugins call of HarmonyX that Lib.Harmony lacks: Patch with an
- * ILManipulator argument (HarmonyX-only; none is given here, and one that is given is refused),
- * PatchAll for one patch class, and [HarmonyWrapSafe]. A wrap-safe patch is applied through a
+ * Stand-in for what the plugins call of HarmonyX that Lib.Harmony lacks: PatchAll for one patch
+ * class, and [HarmonyWrapSafe]. A wrap-safe patch is applied through a
  * generated wrapper (Harmony takes it from a factory) that calls it inside try/catch: what it
  * throws is logged and swallowed, and a prefix that threw lets the original run. The extensions
  * stand in for HarmonyX's own Harmony members, so they sit in the global namespace, in scope
@@ -22,13 +21,6 @@ namespace HarmonyLib
 public static class HarmonyXExtensions
 {
     private static readonly Dictionary<(MethodBase, string), MethodInfo> s_wrapSafe = new Dictionary<(MethodBase, string), MethodInfo>();
-
-    public static MethodInfo Patch(this Harmony harmony, MethodBase original, HarmonyMethod prefix, HarmonyMethod postfix,
-        HarmonyMethod transpiler, HarmonyMethod finalizer, HarmonyMethod ilmanipulator)
-    {
-        if (ilmanipulator != null) throw new NotSupportedException("ILManipulator patches need HarmonyX");
-        return harmony.Patch(original, prefix, postfix, transpiler, finalizer);
-    }
 
     /// <summary>Applies the prefixes and postfixes of one class to the method its [HarmonyPatch] names.</summary>
     public static void PatchAll(this Harmony harmony, Type type)
