@@ -27,7 +27,7 @@ public class Manager_VenusRose : MonoBehaviour
     }
 
     /// <summary>The event name VenusRosePlugin registers ReceiveAnimPacket under.</summary>
-    private const string SYNC_EVENT = "VenusRoseSyncAnimationState";
+    internal const string SYNC_EVENT = "VenusRoseSyncAnimationState";
 
     private static readonly int OpenState = Animator.StringToHash("Open");
     private static readonly int CloseState = Animator.StringToHash("Close");

@@ -37,7 +37,7 @@ namespace VenusRose
 
 		public override void Load()
 		{
-			Log = ((BasePlugin)this).Log;
+			Log = base.Log;
 			// This may find no MTFO custom path yet. LoadedFrom then keeps its default marker, and
 			// OnAssetBundlesLoaded retries.
 			RoseConfig.Load();
@@ -51,27 +51,17 @@ namespace VenusRose
 			{
 				RoseConfig.RunDeath(m.Profiles);
 			};
-			Harmony val = new Harmony("VenusRose.Core");
-			Patch_ES_HibernateWakeUp.Inject(val);
-			Patch_ES_HitReact.Inject(val);
-			Patch_EnemyAgent_Setup.Inject(val);
+			Harmony harmony = new Harmony(GUID);
+			Patch_ES_HibernateWakeUp.Inject(harmony);
+			Patch_ES_HitReact.Inject(harmony);
+			Patch_EnemyAgent_Setup.Inject(harmony);
 			// Packets are routed by this event name to ReceiveAnimPacket, so the name must be the
 			// same on every player's machine.
-			NetworkAPI.RegisterEvent<Manager_VenusRose.pAnimation>("VenusRoseSyncAnimationState", Manager_VenusRose.ReceiveAnimPacket);
+			NetworkAPI.RegisterEvent<Manager_VenusRose.pAnimation>(Manager_VenusRose.SYNC_EVENT, Manager_VenusRose.ReceiveAnimPacket);
 			AssetAPI.OnAssetBundlesLoaded += OnAssetBundlesLoaded;
 			// CleanupAll runs whenever the level is cleaned up.
 			LevelAPI.OnLevelCleanup += Manager_VenusRose.CleanupAll;
-			ManualLogSource log = Log;
-			BepInEx.Core.Logging.Interpolation.BepInExInfoLogInterpolatedStringHandler val2 = new BepInEx.Core.Logging.Interpolation.BepInExInfoLogInterpolatedStringHandler(20, 3, out var flag);
-			if (flag)
-			{
-				((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val2).AppendFormatted<string>("Venus Rose");
-				((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val2).AppendLiteral(" v");
-				((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val2).AppendFormatted<string>("2.1.0");
-				((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val2).AppendLiteral(" loaded. profiles=");
-				((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val2).AppendFormatted<int>(RoseConfig.Profiles.Count);
-			}
-			log.LogInfo(val2);
+			Log.LogInfo($"{NAME} v{VERSION} loaded. profiles={RoseConfig.Profiles.Count}");
 		}
 
 		private static void OnAssetBundlesLoaded()
@@ -81,58 +71,43 @@ namespace VenusRose
 			RoseConfig.TryLoadIfPending();
 			try
 			{
-				GameObject loadedAsset = AssetAPI.GetLoadedAsset<GameObject>("Assets/Bundle/Enemies/flower.prefab");
-				if ((UnityEngine.Object)loadedAsset == (UnityEngine.Object)null)
+				GameObject prefab = AssetAPI.GetLoadedAsset<GameObject>(FLOWER_PREFAB);
+				if (prefab == null)
 				{
-					ManualLogSource log = Log;
-					BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler val = new BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler(30, 1, out var flag);
-					if (flag)
-					{
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendLiteral("[VenusRose] prefab not found: ");
-						((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val).AppendFormatted<string>("Assets/Bundle/Enemies/flower.prefab");
-					}
-					log.LogError(val);
+					Log.LogError($"[VenusRose] prefab not found: {FLOWER_PREFAB}");
 					return;
 				}
 				// Transform.Find with a plain name checks only direct children. A deeper 'rose' is
 				// found by the scan below, which includes inactive objects and ignores case.
-				Transform val2 = loadedAsset.transform.Find("rose");
-				if ((UnityEngine.Object)val2 == (UnityEngine.Object)null)
+				Transform rose = prefab.transform.Find("rose");
+				if (rose == null)
 				{
-					var componentsInChildren = loadedAsset.GetComponentsInChildren<Transform>(true);
-					foreach (Transform val3 in componentsInChildren)
+					foreach (Transform t in prefab.GetComponentsInChildren<Transform>(true))
 					{
-						if ((UnityEngine.Object)val3 != (UnityEngine.Object)null && string.Equals(((UnityEngine.Object)val3).name, "rose", StringComparison.OrdinalIgnoreCase))
+						if (t != null && string.Equals(t.name, "rose", StringComparison.OrdinalIgnoreCase))
 						{
-							val2 = val3;
+							rose = t;
 							break;
 						}
 					}
 				}
-				if ((UnityEngine.Object)val2 == (UnityEngine.Object)null)
+				if (rose == null)
 				{
-					Log.LogError((object)"[VenusRose] child 'rose' not found under flower.prefab");
+					Log.LogError("[VenusRose] child 'rose' not found under flower.prefab");
 					return;
 				}
 				// The check stops the prefab gaining a second manager if this callback runs again.
 				// Unity copies prefab components onto each instance, so every spawned flower gets
 				// one.
-				if ((UnityEngine.Object)((Component)val2).gameObject.GetComponent<Manager_VenusRose>() == (UnityEngine.Object)null)
+				if (rose.gameObject.GetComponent<Manager_VenusRose>() == null)
 				{
-					((Component)val2).gameObject.AddComponent<Manager_VenusRose>();
+					rose.gameObject.AddComponent<Manager_VenusRose>();
 				}
-				Log.LogInfo((object)"[VenusRose] Manager attached to rose prefab.");
+				Log.LogInfo("[VenusRose] Manager attached to rose prefab.");
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				ManualLogSource log2 = Log;
-				BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler val4 = new BepInEx.Core.Logging.Interpolation.BepInExErrorLogInterpolatedStringHandler(27, 1, out var flag2);
-				if (flag2)
-				{
-					((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val4).AppendLiteral("[VenusRose] attach failed: ");
-					((BepInEx.Core.Logging.Interpolation.BepInExLogInterpolatedStringHandler)val4).AppendFormatted<Exception>(arg);
-				}
-				log2.LogError(val4);
+				Log.LogError($"[VenusRose] attach failed: {e}");
 			}
 		}
 	}

@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using System.Text.Json;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace FogSphere

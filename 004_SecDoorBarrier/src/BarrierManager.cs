@@ -9,7 +9,6 @@
  * by path.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using BepInEx.Logging;
 using LevelGeneration;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using BepInEx;
-using BepInEx.Core.Logging.Interpolation;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for BepInEx 6 (IL2CPP): the plugin attributes, BasePlugin with a log named after its
- * BepInPlugin, ManualLogSource printing "[Level  :Source] text" to standard output, the interpolated
- * log handlers, Paths, and the chainloader step that finds every BasePlugin with a BepInPlugin attribute in the plugin
+ * BepInPlugin, ManualLogSource printing "[Level  :Source] text" to standard output, Paths, and the
+ * chainloader step that finds every BasePlugin with a BepInPlugin attribute in the plugin
  * assemblies of a folder, creates it and calls Load.
  */
 using System;
@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using BepInEx.Logging;
 
 namespace BepInEx
@@ -39,12 +38,6 @@ namespace BepInEx
     }
 }
 
-namespace BepInEx.Configuration
-{
-    /// <summary>Named by the plugins' usings only; nothing of it is called.</summary>
-    public class ConfigFile { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
@@ -58,33 +51,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Write("Error", data);
 
         private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
-    }
-}
-
-namespace BepInEx.Core.Logging.Interpolation
-{
-    /// <summary>Collects the parts of an interpolated log message; the log prints its text.</summary>
-    public class BepInExLogInterpolatedStringHandler
-    {
-        private readonly StringBuilder m_text = new StringBuilder();
-
-        public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) { isEnabled = true; }
-
-        public void AppendLiteral(string s) => m_text.Append(s);
-
-        public void AppendFormatted<T>(T value) => m_text.Append(value);
-
-        public override string ToString() => m_text.ToString();
-    }
-
-    public class BepInExInfoLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-    {
-        public BepInExInfoLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, out isEnabled) { }
-    }
-
-    public class BepInExErrorLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-    {
-        public BepInExErrorLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled) : base(literalLength, formattedCount, out isEnabled) { }
     }
 }
 
