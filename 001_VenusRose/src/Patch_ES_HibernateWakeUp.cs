@@ -39,9 +39,9 @@ internal static class Patch_ES_HibernateWakeUp
             // Returning early when no configs match means no manager is created for unconfigured
             // enemy types.
             if (cfgs.Count == 0) return;
-            var h = Manager_VenusRose.EnsureFor(ea);
+            var manager = Manager_VenusRose.EnsureFor(ea);
             // If EnsureFor returns null, the open is skipped but the wake actions below still run.
-            h?.SyncTryOpen();
+            manager?.SyncTryOpen();
             RoseConfig.RunWake(cfgs);
         }
         catch (System.Exception e)
