@@ -73,7 +73,7 @@ namespace FogSphere
                     return false;
                 }
 
-                if (arg is Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData> il2 && il2 != null)
+                if (arg is Il2CppSystem.Collections.Generic.List<WardenObjectiveEventData> il2)
                 {
                     // iterate backwards to avoid skipped entries after RemoveAt on Il2Cpp lists
                     for (int i = il2.Count - 1; i >= 0; i--)
@@ -89,7 +89,7 @@ namespace FogSphere
                     return true;
                 }
 
-                if (arg is List<WardenObjectiveEventData> cs && cs != null)
+                if (arg is List<WardenObjectiveEventData> cs)
                 {
                     for (int i = cs.Count - 1; i >= 0; i--)
                     {

@@ -143,9 +143,9 @@ namespace FogSphere
             uint levelId = 0;
             try
             {
-                levelId = (uint)(RundownManager.ActiveExpedition != null
+                levelId = RundownManager.ActiveExpedition != null
                     ? RundownManager.ActiveExpedition.LevelLayoutData
-                    : 0u);
+                    : 0u;
             }
             catch { }
             // No active expedition, or any exception while reading it, leaves levelId at 0, and
