@@ -509,8 +509,8 @@ namespace SecDoorBarrier
             try
             {
                 var block = GameData.LevelLayoutDataBlock.GetBlock(id);
-                if (block != null && !string.IsNullOrWhiteSpace(((GameData.GameDataBlockBase<GameData.LevelLayoutDataBlock>)block).name))
-                    return ((GameData.GameDataBlockBase<GameData.LevelLayoutDataBlock>)block).name;
+                if (block != null && !string.IsNullOrWhiteSpace(block.name))
+                    return block.name;
             }
             catch { }
             return string.Empty;

@@ -154,8 +154,6 @@ internal static class Patches
 
     private static System.Collections.IEnumerator Handle(GameData.WardenObjectiveEventData e, float currentDuration)
     {
-        _ = e.Type;
-
         // For example, Delay 5 with currentDuration 2 waits 3 s, while currentDuration 6 clamps to
         // 0 and the event runs immediately.
         float wait = Mathf.Max(e.Delay - currentDuration, 0f);
@@ -186,16 +184,16 @@ internal static class Patches
         }
         catch { /* 取不到条件就当满足 */ }
 
-        bool el = e.Enabled;
+        bool enabled = e.Enabled;
         // A null filter becomes empty; it is logged as <all> and passed on as the empty string.
         string filter = e.WorldEventObjectFilter ?? string.Empty;
         bool isMaster = false;
         // isMaster is only logged here; if the lookup throws, it stays false, and BarrierManager
         // gets the event on whichever peer reaches this line.
         try { isMaster = SNet.IsMaster; } catch { }
-        Plugin.Log?.LogInfo($"[SDB] 事件 1002: Enabled={el} filter='{(filter.Length == 0 ? "<all>" : filter)}' master={isMaster}");
+        Plugin.Log?.LogInfo($"[SDB] 事件 1002: Enabled={enabled} filter='{(filter.Length == 0 ? "<all>" : filter)}' master={isMaster}");
 
-        BarrierManager.HandleEvent(el, filter);
+        BarrierManager.HandleEvent(enabled, filter);
     }
 }
 
