@@ -173,7 +173,7 @@ internal static class ConfigManager
                     // Reset is called only after Reload has finished rebuilding Specs.
                     BigPickupWatcher.Reset();
                 }
-                catch (Exception ex2) { log?.LogWarning($"[BPT] reload failed: {ex2.Message}"); }
+                catch (Exception ex) { log?.LogWarning($"[BPT] reload failed: {ex.Message}"); }
             }, null, 800, System.Threading.Timeout.Infinite);
         }
         catch { }
